@@ -7,8 +7,8 @@ namespace MeldeTro
 {
     public static class Constants
     {
-        public static readonly Uri EUSiteUri = new Uri("https://eu.marketsite.example");
-        public static readonly Uri NASiteUri = new Uri("https://us.marketsite.example");
+        public static readonly Uri EUSiteUri = new Uri(Properties.Settings.Default.EUSiteUri);
+        public static readonly Uri NASiteUri = new Uri(Properties.Settings.Default.NASiteUri);
         /// <summary>
         /// Relative paths resolve against the current working directory, so they assume the process
         /// starts inside the addon folder tree.

@@ -55,7 +55,7 @@ namespace MeldeTro
             }
 
             // Otherwise, we'll have to pass this off to our API.
-            TTCAPI.GuildNameIDLookupResult result = await this.API.GetGuildIDAsync(guildName);
+            GetGuildIDResult result = await this.API.GetGuildIDAsync(guildName);
 
             // Only successful lookups are cached; if the API call throws, nothing is stored and
             // the next call retries.

@@ -104,7 +104,7 @@ namespace MeldeTro
 
             _watcher = new FileSystemWatcher();
             _watcher.Path = Constants.SavedVariableDirectory;
-            _watcher.Filter = "TamrielTradeCentre.lua";
+            _watcher.Filter = Constants.SavedVariableFileName;
             _watcher.NotifyFilter = NotifyFilters.LastWrite;
             _watcher.Changed += SavedVarFile_Changed;
             _watcher.EnableRaisingEvents = true;
@@ -523,7 +523,7 @@ namespace MeldeTro
         /// </summary>
         private async Task ParseAndUploadAsync(WELTERIXClient client)
         {
-            var savedVarFullPath = Path.Combine(Constants.SavedVariableDirectory, "TamrielTradeCentre.lua");
+            var savedVarFullPath = Path.Combine(Constants.SavedVariableDirectory, Constants.SavedVariableFileName);
             if (!File.Exists(savedVarFullPath))
             {
                 return;

@@ -7,7 +7,6 @@ namespace MeldeTro.Tests
         [Fact]
         public void SaveSettingKeepsValuesWithAutoStartOff()
         {
-            AddonTree.Enter();
             var viewModel = new AppSettingViewModel
             {
                 ESOPath = "steam://rungameid/306130",

@@ -30,8 +30,17 @@ public class MainWindowViewModel : INotifyPropertyChanged
     public PatcherState State
     {
         get => _state;
-        private set => SetField(ref _state, value);
+        private set
+        {
+            SetField(ref _state, value);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanClose)));
+        }
     }
+
+    /// <summary>
+    /// 더 진행할 단계가 없어 닫기만 남은 상태
+    /// </summary>
+    public bool CanClose => State is PatcherState.NoPatchData or PatcherState.Success or PatcherState.Failed;
 
     public string GameName
     {
@@ -92,10 +101,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     /// </summary>
     public async Task SelectGameFolderAsync(string folderPath)
     {
-        if (State != PatcherState.GameLocation || _metadata == null)
-            return;
-
-        if (!File.Exists(Path.Combine(folderPath, _metadata.TargetExeRelativePath)))
+        if (!File.Exists(Path.Combine(folderPath, _metadata!.TargetExeRelativePath)))
         {
             StatusText = $"선택한 폴더에 {_metadata.TargetExeRelativePath} 파일이 없습니다. 다시 선택해 주세요.";
             return;
@@ -107,8 +113,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     /// <summary>
     /// 해시 불일치 경고를 무시하고 패치를 계속합니다.
     /// </summary>
-    public Task ContinuePatchAsync()
-        => State == PatcherState.HashWarning ? ApplyPatchAsync() : Task.CompletedTask;
+    public Task ContinuePatchAsync() => ApplyPatchAsync();
 
     private async Task VerifyAndPatchAsync(string gameFolder)
     {

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace MeldeTro.Tests
@@ -7,9 +8,10 @@ namespace MeldeTro.Tests
         [Fact]
         public void SaveSettingKeepsValuesWithAutoStartOff()
         {
+            var gamePath = Path.Combine(AddonTree.Root, "eso64.exe");
             var viewModel = new AppSettingViewModel
             {
-                ESOPath = "steam://rungameid/306130",
+                ESOPath = gamePath,
                 AutoStartMethod = AutoStartMethod.None,
                 HideAfterAutoStart = true,
             };
@@ -17,12 +19,12 @@ namespace MeldeTro.Tests
             viewModel.SaveSetting();
             Properties.Settings.Default.Reload();
 
-            Assert.Equal("steam://rungameid/306130", Properties.Settings.Default.ESOPath);
+            Assert.Equal(gamePath, Properties.Settings.Default.ESOPath);
             Assert.Equal((int)AutoStartMethod.None, Properties.Settings.Default.AutoStartMethod);
             Assert.True(Properties.Settings.Default.HideAfterAutoStart);
             var reopened = new AppSettingViewModel();
             Assert.Equal(AutoStartMethod.None, reopened.AutoStartMethod);
-            Assert.Equal("steam://rungameid/306130", reopened.ESOPath);
+            Assert.Equal(gamePath, reopened.ESOPath);
         }
 
         [Theory]

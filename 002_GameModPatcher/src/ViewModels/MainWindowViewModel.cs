@@ -48,12 +48,6 @@ public class MainWindowViewModel : INotifyPropertyChanged
         private set => SetField(ref _gameName, value);
     }
 
-    public string? GameFolderPath
-    {
-        get => _gameFolderPath;
-        private set => SetField(ref _gameFolderPath, value);
-    }
-
     public string StatusText
     {
         get => _statusText;
@@ -117,7 +111,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
 
     private async Task VerifyAndPatchAsync(string gameFolder)
     {
-        GameFolderPath = gameFolder;
+        _gameFolderPath = gameFolder;
         State = PatcherState.Loading;
         StatusText = "실행 파일 검증 중...";
         Progress = 0;
@@ -143,7 +137,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
         try
         {
             await _patchApplierService.ApplyPatchAsync(
-                GameFolderPath!,
+                _gameFolderPath!,
                 _metadata!,
                 _zipData!,
                 new Progress<(string status, double percent)>(report =>

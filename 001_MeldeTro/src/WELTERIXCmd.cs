@@ -95,10 +95,18 @@ namespace MeldeTro
 
             await CheckForUpdateAsync();
             var serverRegion = Util.GetServerRegion();
-            var client = _regionClientDict[serverRegion];
-            await UpdatePriceTableAsync(client);
+            if (serverRegion == ServerRegion.Unknown)
+            {
+                // The watcher below still starts, so the first save that names a region is parsed.
+                SendMessage(Resources.StringResource.ErrorUnableToDetectServerRegion, MessageType.Error);
+            }
+            else
+            {
+                var client = _regionClientDict[serverRegion];
+                await UpdatePriceTableAsync(client);
 
-            await ParseAndUploadAsync(client);
+                await ParseAndUploadAsync(client);
+            }
 
             SendMessage("WELTERIX localization google sheet (https://sheet.example/localization)");
 
@@ -579,10 +587,9 @@ namespace MeldeTro
 
                         if (dataNode == null)
                         {
-                            // Returning here skips any accounts after this one and all uploads.
-                            // The finally block still releases the lock and clears IsBusy, but
-                            // DataSynced and Settings.Save are not reached.
-                            return;
+                            // An account with no data for this region adds nothing; the accounts
+                            // after it are still parsed.
+                            continue;
                         }
 
                         // This is overwritten for each account, so the last account with

@@ -118,6 +118,27 @@ namespace MeldeTro.Tests
         }
 
         [Fact]
+        public async Task AnAccountWithNoDataForTheRegionDoesNotStopTheOthers()
+        {
+            var otherRegionAccount = "[\"@carol\"] = { [\"$AccountWide\"] = { [\"ActualVersion\"] = 12, [\"ClientCulture\"] = \"en\", "
+                + "[\"ServerRegion\"] = \"EU\", [\"Settings\"] = {}, [\"EUData\"] = {} } },\n";
+            AddonTree.WriteSavedVariables(SavedVariables("@dave", "NA",
+                "[\"Guilds\"] = { [\"Guild Four\"] = { [\"KioskLocationID\"] = 4, [\"LastFullScan\"] = " + (Now - 100) + ", [\"Entries\"] = {\n" + Item(5001, 5, "") + "} } },\n")
+                .Replace("[\"Default\"] =\n{\n", "[\"Default\"] =\n{\n" + otherRegionAccount));
+            Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime = 0;
+            lock (TradeSites.NA.Posts)
+            {
+                TradeSites.NA.Posts.Clear();
+            }
+
+            await TradeSites.RunAsync("ParseAndUploadAsync", ServerRegion.NA);
+
+            Assert.Equal(5001, Read<ZalvaTiaEntry>(TradeSites.NA, "/api/PC/Trade/PostAutoRecordedEntry").Single().TradeAsset.Item.UID);
+            Properties.Settings.Default.Reload();
+            Assert.Equal(Now - 100, Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime);
+        }
+
+        [Fact]
         public async Task RefusedPostSaysTheClientIsOutOfDate()
         {
             AddonTree.WriteSavedVariables(SavedVariables("@bob", "EU",

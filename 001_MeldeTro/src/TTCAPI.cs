@@ -36,7 +36,7 @@ namespace MeldeTro
             return await _httpService.GetAsync<GetClientVersionResult>($"/api/GetTradeClientVersion");
         }
 
-        public Task PostAutoRecordedEntryAsync(IEnumerable<ZalvaTiaEntry> entryModels)
+        public Task PostAutoRecordedEntryAsync(IEnumerable<ESOTradeEntry> entryModels)
         {
             // Empty batches make no request and complete at once.
             if (entryModels.Count() == 0)

@@ -379,7 +379,7 @@ namespace MeldeTro
             UpdateStatus(Resources.StringResource.Ready);
         }
 
-        private async Task PostAutoRecordedEntryAsync(WELTERIXClient client, IEnumerable<JsonModels.ZalvaTiaEntry> entryModels)
+        private async Task PostAutoRecordedEntryAsync(WELTERIXClient client, IEnumerable<JsonModels.ESOTradeEntry> entryModels)
         {
             // Max below throws on an empty sequence, so this guard is needed. Count() also
             // enumerates the Skip/Take query once more, which is fine only while the underlying
@@ -488,7 +488,7 @@ namespace MeldeTro
             UpdateStatus(Resources.StringResource.Ready);
         }
 
-        private async Task UploadUnregisteredItemLinksAsync(WELTERIXClient client, IEnumerable<JsonModels.ZalvaTiaEntry> tradeEntries)
+        private async Task UploadUnregisteredItemLinksAsync(WELTERIXClient client, IEnumerable<JsonModels.ESOTradeEntry> tradeEntries)
         {
             if (tradeEntries.Count() == 0)
             {
@@ -556,7 +556,7 @@ namespace MeldeTro
                 // table literal.
                 savedVarFileContent = savedVarFileContent.Substring(savedVarFileContent.IndexOf("{"));
                 var savedVar = luaSerializer.Deserialize<LuaModels.SavedVarModel>(savedVarFileContent);
-                var rawTradeEntries = new List<JsonModels.ZalvaTiaEntry>();
+                var rawTradeEntries = new List<JsonModels.ESOTradeEntry>();
                 var rawSaleEntries = new List<JsonModels.ESOSaleEntry>();
 
                 var uploadUnregisteredLinks = true;
@@ -616,7 +616,7 @@ namespace MeldeTro
 
                                 if (autoGuildLuaNode.KioskLocationID.HasValue)
                                 {
-                                    var newEntries = JsonModels.ZalvaTiaEntry.ParseFromAutoLua(autoGuildLuaNode, guildID);
+                                    var newEntries = JsonModels.ESOTradeEntry.ParseFromAutoLua(autoGuildLuaNode, guildID);
                                     rawTradeEntries.AddRange(newEntries);
                                 }
                             }
@@ -634,7 +634,7 @@ namespace MeldeTro
 
                                 if (selfGuildLuaModel.KioskLocationID.HasValue)
                                 {
-                                    var newEntries = JsonModels.ZalvaTiaEntry.ParseFromSelfLua(
+                                    var newEntries = JsonModels.ESOTradeEntry.ParseFromSelfLua(
                                         selfGuildLuaModel, accountName, guildID);
                                     rawTradeEntries.AddRange(newEntries);
                                 }
@@ -668,12 +668,12 @@ namespace MeldeTro
                 var timeStampNow = Util.UtcDateTimeToTimeStamp(DateTime.UtcNow);
 
                 // Parse Trade Entries
-                var filteredTradeEntries = new List<JsonModels.ZalvaTiaEntry>();
-                var entriesWithoutItemID = new HashSet<JsonModels.ZalvaTiaEntry>();
+                var filteredTradeEntries = new List<JsonModels.ESOTradeEntry>();
+                var entriesWithoutItemID = new HashSet<JsonModels.ESOTradeEntry>();
 
                 //filter out duplicates by selecting the one with the latest DiscoverTime
                 //duplicates can occur when Uploader uses a /reloadui twice before its saved to SavedVariables
-                var tradeEntriesSeenSoFar = new Dictionary<long, JsonModels.ZalvaTiaEntry>();
+                var tradeEntriesSeenSoFar = new Dictionary<long, JsonModels.ESOTradeEntry>();
                 // Drops entries at or before the saved high-water mark, already expired, stamped
                 // in the future, or discovered more than 21600 s (6 h) ago. Entries with UID 0 are
                 // also dropped.

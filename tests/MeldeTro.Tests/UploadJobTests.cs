@@ -87,7 +87,7 @@ namespace MeldeTro.Tests
             var api = new TTCAPI(Constants.NASiteUri);
             var guildOneID = (await api.GetGuildIDAsync("Guild One")).GuildID;
             var guildTwoID = (await api.GetGuildIDAsync("Guild Two")).GuildID;
-            var trades = Read<ZalvaTiaEntry>(site, "/api/PC/Trade/PostAutoRecordedEntry");
+            var trades = Read<ESOTradeEntry>(site, "/api/PC/Trade/PostAutoRecordedEntry");
             Assert.Equal(2, site.Posts.Count(p => p.Key == "/api/PC/Trade/PostAutoRecordedEntry"));
             Assert.Equal(Enumerable.Range(1001, 120).Select(u => (long)u).Concat(new long[] { 1700, 2001 }),
                 trades.Select(t => t.TradeAsset.Item.UID).OrderBy(u => u));
@@ -133,7 +133,7 @@ namespace MeldeTro.Tests
 
             await TradeSites.RunAsync("ParseAndUploadAsync", ServerRegion.NA);
 
-            Assert.Equal(5001, Read<ZalvaTiaEntry>(TradeSites.NA, "/api/PC/Trade/PostAutoRecordedEntry").Single().TradeAsset.Item.UID);
+            Assert.Equal(5001, Read<ESOTradeEntry>(TradeSites.NA, "/api/PC/Trade/PostAutoRecordedEntry").Single().TradeAsset.Item.UID);
             Properties.Settings.Default.Reload();
             Assert.Equal(Now - 100, Properties.Settings.Default.LatestAutoRecordDiscoverUnixTime);
         }

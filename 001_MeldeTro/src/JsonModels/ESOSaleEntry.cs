@@ -6,7 +6,7 @@ namespace MeldeTro.JsonModels {
     [DataContract]
     public class ESOSaleEntry {
         [DataMember]
-        public ZalvaTiaAsset TradeAsset { get; set; }
+        public ESOTradeAsset TradeAsset { get; set; }
         [DataMember(EmitDefaultValue = false)]
         public int? GuildKioskLocationID { get; set; }
         [DataMember]
@@ -25,7 +25,7 @@ namespace MeldeTro.JsonModels {
         /// </summary>
         protected ESOSaleEntry(TradeAssetLuaModel tradeAssetLuaModel, string playerID, int guildID, int? guildKioskLocationID, long saleTime)
             : base() {
-            this.TradeAsset = new ZalvaTiaAsset(tradeAssetLuaModel);
+            this.TradeAsset = new ESOTradeAsset(tradeAssetLuaModel);
             this.GuildID = guildID;
             this.GuildKioskLocationID = guildKioskLocationID;
             this.SaleUnixTime = saleTime;
@@ -34,9 +34,9 @@ namespace MeldeTro.JsonModels {
 
         /// <summary>
         /// Takes a listing entry, not a sale entry, and also requires the same PlayerID, unlike
-        /// ZalvaTiaEntry.IsEntryEqual.
+        /// ESOTradeEntry.IsEntryEqual.
         /// </summary>
-        public bool IsEntryEqual(ZalvaTiaEntry other) {
+        public bool IsEntryEqual(ESOTradeEntry other) {
             return this.GuildID == other.GuildID && this.PlayerID == other.PlayerID && this.TradeAsset.IsAssetEqual(other.TradeAsset);
         }
 

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 namespace MeldeTro.JsonModels {
     [DataContract]
-    public class ZalvaTiaAsset {
+    public class ESOTradeAsset {
         [DataMember]
         public ESOItem Item { get; set; }
         [DataMember]
@@ -11,7 +11,7 @@ namespace MeldeTro.JsonModels {
         [DataMember]
         public int TotalPrice { get; set; }
 
-        public ZalvaTiaAsset() {
+        public ESOTradeAsset() {
 
         }
 
@@ -19,7 +19,7 @@ namespace MeldeTro.JsonModels {
         /// Amount and TotalPrice come straight from Lua; TotalPrice covers the whole stack, not one
         /// unit.
         /// </summary>
-        public ZalvaTiaAsset(TradeAssetLuaModel luaModel) {
+        public ESOTradeAsset(TradeAssetLuaModel luaModel) {
             this.Item = new ESOItem(luaModel);
             this.Amount = luaModel.Amount;
             this.TotalPrice = luaModel.TotalPrice;
@@ -28,7 +28,7 @@ namespace MeldeTro.JsonModels {
         /// <summary>
         /// Equal when the item UID, amount and total price all match.
         /// </summary>
-        public bool IsAssetEqual(ZalvaTiaAsset other) {
+        public bool IsAssetEqual(ESOTradeAsset other) {
             return this.Item.IsItemEqual(other.Item) && other.Amount == this.Amount && other.TotalPrice == this.TotalPrice;
         }
     }

@@ -4,13 +4,13 @@ using System.Runtime.Serialization;
 
 namespace MeldeTro.JsonModels {
     [DataContract]
-    public class ZalvaTiaEntry {
+    public class ESOTradeEntry {
         /// <summary>
         /// Not a DataMember, so it never goes into the upload.
         /// </summary>
         public long? ID { get; set; }
         [DataMember]
-        public ZalvaTiaAsset TradeAsset { get; set; }
+        public ESOTradeAsset TradeAsset { get; set; }
         [DataMember(EmitDefaultValue = false)]
         public string GuildName { get; set; }
         [DataMember(EmitDefaultValue = false)]
@@ -24,16 +24,16 @@ namespace MeldeTro.JsonModels {
         [DataMember]
         public int GuildID { get; set; }
 
-        public ZalvaTiaEntry() {
+        public ESOTradeEntry() {
 
         }
 
         /// <summary>
         /// Protected; entries come from the two parse methods.
         /// </summary>
-        protected ZalvaTiaEntry(TradeAssetLuaModel tradeAssetLuaModel, string playerID, int guildID, int? guildKioskLocationID, long discoverTime, long expireTime)
+        protected ESOTradeEntry(TradeAssetLuaModel tradeAssetLuaModel, string playerID, int guildID, int? guildKioskLocationID, long discoverTime, long expireTime)
             :base() {
-            this.TradeAsset = new ZalvaTiaAsset(tradeAssetLuaModel);
+            this.TradeAsset = new ESOTradeAsset(tradeAssetLuaModel);
             this.GuildID = guildID;
             this.GuildKioskLocationID = guildKioskLocationID;
             this.DiscoverUnixTime = discoverTime;
@@ -44,7 +44,7 @@ namespace MeldeTro.JsonModels {
         /// <summary>
         /// Ignores PlayerID and times: same guild and an equal asset count as one listing.
         /// </summary>
-        public bool IsEntryEqual(ZalvaTiaEntry other) {
+        public bool IsEntryEqual(ESOTradeEntry other) {
             return this.GuildID == other.GuildID && this.TradeAsset.IsAssetEqual(other.TradeAsset);
         }
 
@@ -52,13 +52,13 @@ namespace MeldeTro.JsonModels {
         /// Every player's listings in one guild, flattened, with times taken as stored by the
         /// add-on.
         /// </summary>
-        public static IEnumerable<ZalvaTiaEntry> ParseFromAutoLua(AutoGuildLuaModel autoGuildLuaNode, int guildID) {
-            List<ZalvaTiaEntry> entries = new List<ZalvaTiaEntry>();
+        public static IEnumerable<ESOTradeEntry> ParseFromAutoLua(AutoGuildLuaModel autoGuildLuaNode, int guildID) {
+            List<ESOTradeEntry> entries = new List<ESOTradeEntry>();
             Dictionary<string, List<AutoListEntryLuaModel>> playerAutoEntries = autoGuildLuaNode.PlayerListings;
             foreach (string playerID in playerAutoEntries.Keys) {
                 foreach (AutoListEntryLuaModel autoListEntryLuaModel in playerAutoEntries[playerID]) {
                     // Parse item id and traits
-                    ZalvaTiaEntry entry = new ZalvaTiaEntry(autoListEntryLuaModel, playerID, guildID, autoGuildLuaNode.KioskLocationID, autoListEntryLuaModel.DiscoverTime, autoListEntryLuaModel.ExpireTime);
+                    ESOTradeEntry entry = new ESOTradeEntry(autoListEntryLuaModel, playerID, guildID, autoGuildLuaNode.KioskLocationID, autoListEntryLuaModel.DiscoverTime, autoListEntryLuaModel.ExpireTime);
                     entries.Add(entry);
                 }
             }
@@ -66,13 +66,13 @@ namespace MeldeTro.JsonModels {
         }
 
         // Time are computed already since the Guild LastAction timestamp never changes unlike the auto record
-        public static IEnumerable<ZalvaTiaEntry> ParseFromSelfLua(SelfGuildLuaModel luaModel, string playerID, int guildID) {
-            List<ZalvaTiaEntry> entries = new List<ZalvaTiaEntry>();
+        public static IEnumerable<ESOTradeEntry> ParseFromSelfLua(SelfGuildLuaModel luaModel, string playerID, int guildID) {
+            List<ESOTradeEntry> entries = new List<ESOTradeEntry>();
             foreach (TradeAssetLuaModel selfEntryLuaModel in luaModel.Entries) {
                 long time = luaModel.LastFullScan;
                 // Expiry is fixed at 7 days after the scan: 604800 seconds, e.g. scan at 1000
                 // gives 605800.
-                ZalvaTiaEntry entry = new ZalvaTiaEntry(selfEntryLuaModel, playerID, guildID, luaModel.KioskLocationID, time, time + 7 * 24 * 3600);
+                ESOTradeEntry entry = new ESOTradeEntry(selfEntryLuaModel, playerID, guildID, luaModel.KioskLocationID, time, time + 7 * 24 * 3600);
                 entries.Add(entry);
             }
             return entries;

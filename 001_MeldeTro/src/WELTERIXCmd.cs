@@ -163,7 +163,7 @@ namespace MeldeTro
                 lock (_messageBuffer) 
                 {
                     _messageBuffer.Enqueue(consoleMsg);
-                    if (_messageBuffer.Count > 100)
+                    if (_messageBuffer.Count > Constants.MessageListMaxCount)
                     {
                         _messageBuffer.Dequeue();
                     }
@@ -291,7 +291,7 @@ namespace MeldeTro
 
                 if (isFullPackage)
                 {
-                    foreach (var filePath in Directory.GetFiles(Constants.AddonDirectory, "ItemLookUpTable_*.lua"))
+                    foreach (var filePath in Directory.GetFiles(Constants.AddonDirectory, Constants.ItemLookUpTablePattern))
                     {
                         File.Delete(filePath);
                     }
@@ -566,7 +566,7 @@ namespace MeldeTro
                     var settingsLuaModel = accountWideLuaNode.Settings;
 
                     // Accounts whose saved data reports ActualVersion below 10 add no entries.
-                    if (accountWideLuaNode.ActualVersion >= 10)
+                    if (accountWideLuaNode.ActualVersion >= Constants.MinSupportedSavedVarVersion)
                     {
                         LuaModels.DataLuaModel dataNode;
                         switch (client.ServerRegion)
@@ -719,7 +719,7 @@ namespace MeldeTro
 
                 // Example: 250 entries give ceil(2.5) = 3 batches of 100, 100 and 50. With 0
                 // entries the count is 0 and nothing runs.
-                var numBatches = (int)Math.Ceiling((float)filteredTradeEntries.Count / 100.0f);
+                var numBatches = (int)Math.Ceiling((float)filteredTradeEntries.Count / Constants.PostBatchSize);
                 if (numBatches > 0)
                 {
                     // Everything in this block, including the item-link upload and the kiosk check
@@ -737,14 +737,14 @@ namespace MeldeTro
 
                         await this.PostAutoRecordedEntryAsync(
                             client,
-                            filteredTradeEntries.Skip(i * 100).Take(100));
+                            filteredTradeEntries.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                     }
 
                     // 7.10 has increased scan by X5, so we don't expect this to happen frequently
                     if (entriesWithoutItemID.Count < (filteredTradeEntries.Count / 5) && uploadUnregisteredLinks)
                     {
                         // Upload ItemLinks not found in client languages
-                        numBatches = (int)Math.Ceiling((float)entriesWithoutItemID.Count / 100.0f);
+                        numBatches = (int)Math.Ceiling((float)entriesWithoutItemID.Count / Constants.PostBatchSize);
                         // Reached only when the ID-less count is below a fifth of the filtered
                         // trade count, using integer division, and the last qualifying account's
                         // culture is "en". Example: 250 filtered gives a limit of 50, so 49
@@ -759,7 +759,7 @@ namespace MeldeTro
 
                             await this.UploadUnregisteredItemLinksAsync(
                                 client,
-                                entriesWithoutItemID.Skip(i * 100).Take(100));
+                                entriesWithoutItemID.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                         }
                     }
 
@@ -795,7 +795,7 @@ namespace MeldeTro
                     }
                 }
 
-                numBatches = (int)Math.Ceiling((float)filteredSaleEntries.Count / 100.0f);
+                numBatches = (int)Math.Ceiling((float)filteredSaleEntries.Count / Constants.PostBatchSize);
                 if (numBatches > 0)
                 {
                     for (int i = 0; i < numBatches; i++)
@@ -807,7 +807,7 @@ namespace MeldeTro
 
                         await this.PostSaleEntryAsync(
                             client,
-                            filteredSaleEntries.Skip(i * 100).Take(100));
+                            filteredSaleEntries.Skip(i * Constants.PostBatchSize).Take(Constants.PostBatchSize));
                     }
                 }
 

@@ -33,7 +33,7 @@ namespace MeldeTro
 
         public async Task<GetClientVersionResult> GetTradeClientVersionAsync()
         {
-            return await _httpService.GetAsync<GetClientVersionResult>($"/api/GetTradeClientVersion");
+            return await _httpService.GetAsync<GetClientVersionResult>("/api/GetTradeClientVersion");
         }
 
         public Task PostAutoRecordedEntryAsync(IEnumerable<ESOTradeEntry> entryModels)

@@ -143,7 +143,7 @@ public class PatchApplierService
         {
             // Longest paths come first, so children are removed before their parents and a parent
             // can then be empty.
-            var dirs = Directory.GetDirectories(folderPath!, "*", SearchOption.AllDirectories)
+            var dirs = Directory.GetDirectories(folderPath, "*", SearchOption.AllDirectories)
                 .OrderByDescending(d => d.Length);
 
             foreach (var dir in dirs)
